@@ -15,50 +15,50 @@ namespace SimpleImageConverter
     // シリアライズ可能な設定スナップショット記録クラス。
     public class AppSettings
     {
-        public OutputFormat SelectedFormat { get; set; }
-        public int AvifWebpQuality { get; set; }
-        public int AvifSpeed { get; set; }
+        public OutputFormat SelectedFormat { get; set; } = OutputFormat.WebP;
+        public int AvifWebpQuality { get; set; } = 80;
+        public int AvifSpeed { get; set; } = 6;
         public bool AvifWebpLossless { get; set; }
-        public int WebpMethod { get; set; }
-        public int JpegQuality { get; set; }
-        public int PngCompressLevel { get; set; }
+        public int WebpMethod { get; set; } = 4;
+        public int JpegQuality { get; set; } = 85;
+        public int PngCompressLevel { get; set; } = 6;
         /// <summary>
         /// Maps each icon size to whether it is selected; System.Text.Json writes a dictionary with
         /// int keys as a JSON object whose keys are the sizes as text.
         /// </summary>
-        public Dictionary<int, bool> IcoSizes { get; set; }
+        public Dictionary<int, bool> IcoSizes { get; set; } = new() { [16] = true, [24] = false, [32] = true, [48] = true, [64] = false, [128] = false, [256] = true };
         public bool ResizeEnabled { get; set; }
         /// <summary>
         /// Width and height stay as raw text and are parsed only at conversion time, so an empty or
         /// non-numeric entry is kept as typed and means no limit on that side.
         /// </summary>
-        public string ResizeWidth { get; set; }
-        public string ResizeHeight { get; set; }
+        public string ResizeWidth { get; set; } = "";
+        public string ResizeHeight { get; set; } = "";
         public bool WmEnabled { get; set; }
-        public bool WmIsTextType { get; set; }
-        public string WmText { get; set; }
-        public string WmFontFamilyName { get; set; }
-        public int WmFontSize { get; set; }
+        public bool WmIsTextType { get; set; } = true;
+        public string WmText { get; set; } = "";
+        public string WmFontFamilyName { get; set; } = "Arial";
+        public int WmFontSize { get; set; } = 36;
         /// <summary>
         /// Kept without a leading '#'; the converter adds it before building the colour.
         /// </summary>
-        public string WmColor { get; set; }
-        public string WmImagePath { get; set; }
-        public int WmOpacity { get; set; }
+        public string WmColor { get; set; } = "FFFFFF";
+        public string WmImagePath { get; set; } = "";
+        public int WmOpacity { get; set; } = 50;
         /// <summary>
         /// Saved as the enum member's name rather than its number.
         /// </summary>
         [JsonConverter(typeof(JsonStringEnumConverter))]
-        public ImageMagick.Gravity WmPosition { get; set; }
-        public int WmPadding { get; set; }
-        public bool PreserveExif { get; set; }
+        public ImageMagick.Gravity WmPosition { get; set; } = ImageMagick.Gravity.Southeast;
+        public int WmPadding { get; set; } = 10;
+        public bool PreserveExif { get; set; } = true;
         public bool RemoveGps { get; set; }
         public bool RemoveAllExif { get; set; }
-        public bool OutputToSameFolder { get; set; }
+        public bool OutputToSameFolder { get; set; } = true;
         public bool OutputToSubfolder { get; set; }
         public bool OutputToCustomFolder { get; set; }
-        public string CustomOutputDirectory { get; set; }
-        public string FilenameSuffix { get; set; }
+        public string CustomOutputDirectory { get; set; } = "";
+        public string FilenameSuffix { get; set; } = "";
         public bool DebugMode { get; set; }
 
         // 現在の ViewModel の値をこのスナップショットにコピーするヘルパー。
@@ -71,7 +71,7 @@ namespace SimpleImageConverter
             WebpMethod = vm.WebpMethod,
             JpegQuality = vm.JpegQuality,
             PngCompressLevel = vm.PngCompressLevel,
-            IcoSizes = vm.IcoSizes,
+            IcoSizes = new Dictionary<int, bool>(vm.IcoSizes),
             ResizeEnabled = vm.ResizeEnabled,
             ResizeWidth = vm.ResizeWidth,
             ResizeHeight = vm.ResizeHeight,
@@ -106,7 +106,7 @@ namespace SimpleImageConverter
             vm.WebpMethod = this.WebpMethod;
             vm.JpegQuality = this.JpegQuality;
             vm.PngCompressLevel = this.PngCompressLevel;
-            vm.IcoSizes = this.IcoSizes;
+            vm.IcoSizes = new Dictionary<int, bool>(this.IcoSizes);
             vm.ResizeEnabled = this.ResizeEnabled;
             vm.ResizeWidth = this.ResizeWidth;
             vm.ResizeHeight = this.ResizeHeight;

@@ -2,8 +2,8 @@
  * Turns input images and PDF pages into the chosen output format, driven by the settings on the
  * main view model. Every path first gets pixels into a MagickImage, a PDF page by rendering it to
  * PNG, and ProcessImage then applies metadata removal, resizing and the watermark in that order.
- * File conversion next sets format and quality in SetSaveOptions and writes one file per image or
- * selected PDF page. The two preview methods return PNG bytes instead: one with the processing
+ * File conversion next sets format and encoder options in SetSaveOptions and writes one file per
+ * image or selected PDF page. The two preview methods return PNG bytes instead: one with the processing
  * applied, one of the untouched image or first page.
  */
 using System;
@@ -97,15 +97,17 @@ namespace SimpleImageConverter
                     }
 
                     // Opacity is a percentage multiplied into the alpha channel, e.g. 40 gives
-                    // alpha × 0.4; the layer is then anchored at the chosen gravity and offset
-                    // from it by the padding on both axes, e.g. padding 10 gives "+10+10".
+                    // alpha × 0.4, which is first switched on for a layer without one (a JPEG
+                    // logo); the layer is then anchored at the chosen gravity and offset from it
+                    // by the padding on both axes.
                     if (watermarkLayer.Width > 0)
                     {
                         // 透かしの不透明度（Alpha Evaluate）
+                        watermarkLayer.Alpha(AlphaAction.Set);
                         watermarkLayer.Evaluate(Channels.Alpha, EvaluateOperator.Multiply, settings.WmOpacity / 100.0);
                         
                         // 指定された位置に配置してCompositeOperator.Overで重ねて合成
-                        image.Composite(watermarkLayer, settings.WmPosition, CompositeOperator.Over, $"+{settings.WmPadding}+{settings.WmPadding}");
+                        image.Composite(watermarkLayer, settings.WmPosition, settings.WmPadding, settings.WmPadding, CompositeOperator.Over);
                     }
                 }
             }
@@ -259,8 +261,8 @@ namespace SimpleImageConverter
         }
 
         /// <summary>
-        /// Sets the output format and, for AVIF, WebP and JPEG, the quality; AVIF and WebP share
-        /// one quality value.
+        /// Sets the output format and its encoder options: the quality for AVIF, WebP and JPEG
+        /// (AVIF and WebP share one value), and the other options as defines of the writer.
         /// </summary>
         private void SetSaveOptions(MagickImage image, MainViewModel settings)
         {
@@ -269,6 +271,7 @@ namespace SimpleImageConverter
                 case OutputFormat.AVIF:
                     image.Format = MagickFormat.Avif;
                     image.Quality = (uint)settings.AvifWebpQuality;
+                    image.Settings.SetDefine("heic:speed", settings.AvifSpeed.ToString());
                     break;
                 case OutputFormat.WebP:
                     image.Format = MagickFormat.WebP;
@@ -276,6 +279,7 @@ namespace SimpleImageConverter
                     // The lossless flag reaches the WebP encoder as a define and affects WebP
                     // output only.
                     image.Settings.SetDefine("webp:lossless", settings.AvifWebpLossless ? "true" : "false");
+                    image.Settings.SetDefine("webp:method", settings.WebpMethod.ToString());
                     break;
                 case OutputFormat.JPEG:
                     image.Format = MagickFormat.Jpeg;
@@ -283,13 +287,15 @@ namespace SimpleImageConverter
                     break;
                 case OutputFormat.PNG:
                     image.Format = MagickFormat.Png;
-                    // PNGの圧縮レベルは指定せずデフォルトのまま
+                    image.Settings.SetDefine("png:compression-level", settings.PngCompressLevel.ToString());
                     break;
                 case OutputFormat.GIF:
                     image.Format = MagickFormat.Gif;
                     break;
                 case OutputFormat.ICO:
                     image.Format = MagickFormat.Ico;
+                    // 選択したサイズごとに1フレームを書き出す（例: "16,32,48"）
+                    image.Settings.SetDefine("icon:auto-resize", string.Join(",", settings.IcoSizes.Where(size => size.Value).Select(size => size.Key)));
                     break;
             }
         }
