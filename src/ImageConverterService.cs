@@ -2,8 +2,8 @@
  * Turns input images and PDF pages into the chosen output format, driven by the settings on the
  * main view model. Every path first gets pixels into a MagickImage, a PDF page by rendering it to
  * PNG, and ProcessImage then applies metadata removal, resizing and the watermark in that order.
- * File conversion next sets format and encoder options in SetSaveOptions and writes one file per
- * image or selected PDF page. The two preview methods return PNG bytes instead: one with the processing
+ * File conversion next sets format and options in SetSaveOptions and writes one file per image or
+ * selected PDF page. The two preview methods return PNG bytes instead: one with the processing
  * applied, one of the untouched image or first page.
  */
 using System;
