@@ -49,7 +49,7 @@ namespace SimpleImageConverter
             }
 
             // --- 2. リサイズ内蔵処理 ---
-            // ICOはそのままで書き出すのが原則なのでリサイズ対象としない
+            // ICOは書き出し時に選択したサイズへ縮小するのでリサイズ対象としない
             if (settings.ResizeEnabled && settings.SelectedFormat != OutputFormat.ICO &&
                (int.TryParse(settings.ResizeWidth, out int w) | int.TryParse(settings.ResizeHeight, out int h)))
             {
