@@ -31,7 +31,7 @@ namespace SimpleImageConverter
                 // 全てのExifプロファイルを物理削除
                 image.RemoveProfile("exif");
             }
-            else if (!settings.RemoveAllExif)
+            else
             {
                 if (exifProfile != null)
                 {
@@ -194,8 +194,8 @@ namespace SimpleImageConverter
             }
             else
             {
-                using var cgImage = new MagickImage(inputPath);
-                cgImage.Write(inputStream, MagickFormat.Png);
+                using var sourceImage = new MagickImage(inputPath);
+                sourceImage.Write(inputStream, MagickFormat.Png);
             }
 
             inputStream.Position = 0;
