@@ -1,5 +1,4 @@
 using System.Windows;
-using Microsoft.VisualBasic;
 
 namespace SimpleImageConverter
 {

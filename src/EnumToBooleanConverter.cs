@@ -21,7 +21,7 @@ namespace SimpleImageConverter
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (value is bool && (bool)value && parameter != null)
+            if (value is bool isChecked && isChecked && parameter != null)
             {
                 // Only a button turning on writes back, parsing the parameter as a member of the
                 // target enum; a button turning off returns DoNothing so it cannot overwrite the
